@@ -1,5 +1,4 @@
 using GoogleMobileAds.Api;
-using GoogleMobileAds.Ump.Api;
 using UnityEngine;
 using Unity.Advertisement.IosSupport;
 using Cysharp.Threading.Tasks;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using AppRuntimesSDK.Runtime.RuntimePriceProviders;
 using AppRuntimes.Core;
 using UnityEngine;
 using UnityEngine.Events;

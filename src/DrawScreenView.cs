@@ -270,7 +270,7 @@ public class DrawScreenView : MonoBehaviour
         {
             return;
         }
-        GameAudio.PlaySfx(prize.coins ? GameSfx.CoinCount : GameSfx.Reward);
+        GameAudio.PlaySfx(prize.coins ? GameSfx.Coin : GameSfx.Buy);
         string text = prize.coins
             ? L.F("toast.draw_coins", UIViewUtility.FormatNumber(prize.amount))
             : L.F("toast.draw_item", GameLocale.PowerUpName(prize.itemKey));

@@ -164,12 +164,12 @@ public class FBHandler
 
         if (!FB.IsInitialized)
         {
-            AppRuntimes.Log($"Fb not initialized!!");
+            AppRuntimes.Core.AppRuntimes.Log($"Fb not initialized!!");
             // Queued with no size limit until init completes.
             pendingFBEvents.Enqueue(new EventData { eventName = eventName, data = data });
             return;
         }
-        AppRuntimes.Log($"Fb log event: " + eventName);
+        AppRuntimes.Core.AppRuntimes.Log($"Fb log event: " + eventName);
         OnLogEvent(eventName, data);
     }
 

@@ -15,7 +15,7 @@ public static class Https
         using var request = UnityWebRequest.PostWwwForm(url, string.Empty);
         request.disposeUploadHandlerOnDispose = true;
         request.downloadHandler = new DownloadHandlerBuffer();
-        AppRuntimes.Log($"request url:{url}  body:{body}  ");
+        AppRuntimes.Core.AppRuntimes.Log($"request url:{url}  body:{body}  ");
         request.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
         request.SetRequestHeader("Content-Type", "application/json");
 
@@ -33,7 +33,7 @@ public static class Https
             }
 
             var result = JsonConvert.DeserializeObject<T>(request.downloadHandler.text);
-            AppRuntimes.Log($"request url:{url}  response:{request.downloadHandler.text}");
+            AppRuntimes.Core.AppRuntimes.Log($"request url:{url}  response:{request.downloadHandler.text}");
             return result;
         }
         catch (Exception ex)

@@ -1,5 +1,4 @@
 using System;
-using Game.LocaleSystem;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
