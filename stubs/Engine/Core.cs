@@ -381,7 +381,7 @@ namespace UnityEngine
         public void Translate(Vector3 delta) => position += delta;
         public void Rotate(float x, float y, float z) => localEulerAngles += new Vector3(x, y, z);
 
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public new T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (Transform t in Engine.Walk(this))
             {
@@ -392,7 +392,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public new T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> list = new List<T>();
             foreach (Transform t in Engine.Walk(this))
@@ -403,7 +403,7 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public new T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = this; t != null; t = t.parentTransform)
             {
@@ -428,7 +428,7 @@ namespace UnityEngine
 
         public Vector3 anchoredPosition3D
         {
-            get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z);
+            get => new Vector3(anchoredPosition.x, anchoredPosition.y, base.localPosition.z);
             set => anchoredPosition = value;
         }
 
@@ -482,7 +482,7 @@ namespace UnityEngine
             if (parentTransform == null && GetComponent<Canvas>() != null) return Screen.Size / 2f;
             Vector2 parentSize = ParentSize();
             Vector2 anchorRef = ParentMin() + Vector2.Scale(parentSize, anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot));
-            return new Vector3(anchorRef.x + anchoredPosition.x, anchorRef.y + anchoredPosition.y, localPosition.z);
+            return new Vector3(anchorRef.x + anchoredPosition.x, anchorRef.y + anchoredPosition.y, base.localPosition.z);
         }
 
         internal override void SetComputedLocalPosition(Vector3 value)
