@@ -12,7 +12,7 @@ public static class AdMobEngagement
     /// <summary>
     /// Read from PlayerPrefs, so an unlock earned in an earlier launch holds from boot on.
     /// </summary>
-    public static bool NonRewardedAdsUnlocked
+    internal static bool NonRewardedAdsUnlocked
     {
         get { return PlayerPrefs.GetInt(RoundsCompletedKey, 0) >= RoundsToUnlock; }
     }

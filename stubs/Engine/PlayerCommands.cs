@@ -110,6 +110,7 @@ namespace UnityEngine
             if (image != null && image.enabled && image.color.a > 0f) sb.Append(" [sprite]");
             Button button = t.GetComponent<Button>();
             if (button != null && button.enabled) sb.Append(button.IsInteractable() ? " <button>" : " <button off>");
+            if (image != null && image.enabled && image.color.a > 0f && !string.IsNullOrEmpty(image.sprite?.name)) sb.Append(" (").Append(image.sprite.name).Append(')');
             if (sb.Length > 0) lines.Add(PathOf(t) + sb);
             foreach (Transform child in t.children.ToList()) ShowNode(child, lines);
         }
@@ -143,7 +144,7 @@ namespace UnityEngine
                 ExecuteEvents.Execute<IPointerClickHandler>(go, h => h.OnPointerClick(data));
             }
             Engine.RunFrame();
-            return go != null;
+            return !ReferenceEquals(go, null);
         }
 
         /// <summary>Down and begin-drag on FROM at its centre, drag and end-drag at TO's centre, up.</summary>

@@ -8,7 +8,7 @@ namespace AppRuntimes.Core
     {
         public static void Log(string message)
         {
-            Console.WriteLine("[AppRuntimes] " + message);
+            UnityEngine.Debug.Print("[AppRuntimes] " + message);
         }
     }
 
@@ -21,7 +21,7 @@ namespace AppRuntimes.Core
         /// </summary>
         public static void RaisePlatformOpen()
         {
-            Console.WriteLine("[AppRuntimes] platform page opened");
+            UnityEngine.Debug.Print("[AppRuntimes] platform page opened");
             OnPlatformOpen?.Invoke();
         }
     }

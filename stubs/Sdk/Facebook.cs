@@ -60,7 +60,7 @@ namespace Facebook.Unity
         {
             string line = "[fb] " + what;
             Recorded.Add(line);
-            Console.WriteLine(line);
+            UnityEngine.Debug.Print(line);
         }
 
         private static void Complete(string what, InitDelegate onInitComplete)

@@ -41,7 +41,6 @@ namespace GoogleMobileAds.Api
     {
         private bool loaded;
         private bool shown;
-        private bool destroyed;
 
         public BannerView(string adUnitId)
         {
@@ -52,11 +51,6 @@ namespace GoogleMobileAds.Api
 
         public void LoadAd(AdRequest request)
         {
-            if (destroyed)
-            {
-                return;
-            }
-
             if (MobileAds.FailLoads)
             {
                 MobileAds.Print("banner load failed");
@@ -71,7 +65,7 @@ namespace GoogleMobileAds.Api
 
         public void Show()
         {
-            if (destroyed || !loaded || shown)
+            if (!loaded || shown)
             {
                 return;
             }
@@ -82,19 +76,13 @@ namespace GoogleMobileAds.Api
 
         public void Hide()
         {
-            if (destroyed || !shown)
+            if (!shown)
             {
                 return;
             }
 
             shown = false;
             MobileAds.Print("banner hidden");
-        }
-
-        public void Destroy()
-        {
-            Hide();
-            destroyed = true;
         }
     }
 
@@ -113,16 +101,6 @@ namespace GoogleMobileAds.Api
 
         public event Action OnAdFullScreenContentClosed;
         public event Action<string> OnAdFullScreenContentFailed;
-
-        public bool CanShowAd()
-        {
-            return !used;
-        }
-
-        public void Destroy()
-        {
-            used = true;
-        }
 
         protected static void Load<T>(string kind, T ad, Action<T, string> callback) where T : FullScreenAd
         {

@@ -25,11 +25,11 @@ namespace Unity.Advertisement.IosSupport
             if (!string.IsNullOrWhiteSpace(setting)
                 && (!Enum.TryParse(setting.Trim(), true, out status) || !Enum.IsDefined(typeof(Status), status)))
             {
-                Console.WriteLine("[att] " + StatusSetting + "=" + setting + " is not a status; answering AUTHORIZED");
+                UnityEngine.Debug.Print("[att] " + StatusSetting + "=" + setting + " is not a status; answering AUTHORIZED");
                 status = Status.AUTHORIZED;
             }
 
-            Console.WriteLine("[att] tracking prompt answered " + status + " (" + (int)status + ")");
+            UnityEngine.Debug.Print("[att] tracking prompt answered " + status + " (" + (int)status + ")");
             callback?.Invoke((int)status);
         }
     }
