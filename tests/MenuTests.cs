@@ -40,6 +40,12 @@ public class MenuTests : GameTest
         return line.Substring(start, line.LastIndexOf('"') - start);
     }
 
+    private static string SpriteOf(List<string> lines, string path)
+    {
+        string line = lines.FirstOrDefault(l => (l + " ").Contains("/" + path + " "));
+        return line != null && line.EndsWith(")", StringComparison.Ordinal) ? line.Substring(line.LastIndexOf('(') + 1).TrimEnd(')') : null;
+    }
+
     private List<string> WaitForToast()
     {
         for (int i = 0; i < 80 && !Has(Show(), "10_toast/TMP_Message"); i++) Wait(0.1f);
@@ -51,11 +57,14 @@ public class MenuTests : GameTest
     {
         LaunchToStart();
         Tap("BTN_GameStart");
-        List<string> titles = new List<string> { TextOf(Show(), "TMP_StoryTitle") };
-        foreach (string advance in new[] { "BTN_Next", "UI_StoryDialogPopup/IMG_BG", "IMG_Mask", "BTN_Next" })
+        List<string> titles = new List<string>();
+        foreach (string advance in new[] { null, "BTN_Next", "UI_StoryDialogPopup/IMG_BG", "IMG_Mask", "BTN_Next" })
         {
-            Tap(advance);
-            titles.Add(TextOf(Show(), "TMP_StoryTitle"));
+            if (advance != null) Tap(advance);
+            List<string> page = Show();
+            titles.Add(TextOf(page, "TMP_StoryTitle"));
+            Assert.Equal("spr_page_dot_active", SpriteOf(page, "IMG_PageDot" + titles.Count));
+            Assert.Equal(4, page.Count(l => l.EndsWith("(spr_page_dot_inactive)", StringComparison.Ordinal)));
         }
         List<string> lines = Show();
         Assert.Equal("GOOD MORNING!", titles[0]);
@@ -264,10 +273,13 @@ public class MenuTests : GameTest
         Assert.Equal("Avatar updated", TextOf(lines, "10_toast/TMP_Message"));
         Assert.True(Has(lines, "IMG_Avatar5/IMG_Select"));
         Assert.False(Has(lines, "IMG_Avatar1/IMG_Select"));
+        Assert.Equal("spr_item_11", SpriteOf(lines, "GRP_PlayerBar/BTN_PlayerAvatar/IMG_PlayerAvatarIcon"));
         Assert.Equal(11, Save().player.avatar);
 
         Tap("08_profile/IMG_BG/BTN_ClosePause");
-        Assert.Equal("Rosa_42", TextOf(Show(), "IMG_PlayerBarBG/TMP_PlayerName"));
+        lines = Show();
+        Assert.Equal("Rosa_42", TextOf(lines, "IMG_PlayerBarBG/TMP_PlayerName"));
+        Assert.Equal("spr_item_11", SpriteOf(lines, "IMG_PlayerBarBG/BTN_PlayerAvatar/IMG_PlayerAvatarIcon"));
     }
 
     [Theory]
@@ -298,6 +310,9 @@ public class MenuTests : GameTest
         Tap("GRP_Audio/IMG_MusicRow/TGL_Img");
         Tap("GRP_Audio/IMG_SoundFxRow");
         Tap("GRP_Display/IMG_MusicRow/TGL_Img");
+        lines = Show();
+        Assert.Equal(new[] { "off", "off", "on" },
+            new[] { "GRP_Audio/IMG_MusicRow", "GRP_Audio/IMG_SoundFxRow", "GRP_Display/IMG_MusicRow" }.Select(r => SpriteOf(lines, r + "/TGL_Img")));
         SaveSettings settings = Save().settings;
         Assert.False(settings.bgm);
         Assert.False(settings.sfx);
@@ -341,6 +356,7 @@ public class MenuTests : GameTest
         List<string> lines = Show();
         Assert.Equal("TAP A FRUIT", TextOf(lines, "ITEM_Basic_1/IMG_BG/TMP_Title"));
         Assert.True(Has(lines, "ITEM_Basic_6/IMG_BG/TMP_Content"));
+        Assert.Equal("6", SpriteOf(lines, "ITEM_Basic_6/IMG_Num"));
         Assert.Equal("How do I clear a level?", TextOf(lines, "ITEM_Faq_1/IMG_BG/TMP_Title"));
         Assert.True(Has(lines, "ITEM_Faq_12/IMG_BG/TMP_Title"));
         int[] order = new[] { "ITEM_Basic_6/IMG_BG", "BTN_ReplayIntro", "TMP_SectionFaq/Image", "ITEM_Faq_1/IMG_BG" }
