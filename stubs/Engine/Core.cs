@@ -17,7 +17,6 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class)] public sealed class ExecuteAlways : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class CreateAssetMenuAttribute : Attribute { public string fileName; public string menuName; }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -36,7 +35,6 @@ namespace UnityEngine
     }
 
     [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
 
     public class Object
     {
@@ -53,7 +51,6 @@ namespace UnityEngine
             set => objectName = value ?? "";
         }
 
-        public int GetInstanceID() => instanceId;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
         public static implicit operator bool(Object o) => !IsNull(o);
@@ -95,9 +92,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => Engine.FindObjects<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => Engine.FindObjects<T>(false).FirstOrDefault();
         public static T FindObjectOfType<T>() where T : Object => Engine.FindObjects<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => Engine.FindObjects<T>(includeInactive).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => Engine.FindObjects<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.FindObjects<T>(false).ToArray();
     }
 
     public sealed class GameObject : Object
@@ -205,7 +199,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-        public bool CompareTag(string value) => tag == value;
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
     }
 
@@ -240,7 +233,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => transform.GetComponentInParent<T>(includeInactive);
-        public bool CompareTag(string value) => owner.tag == value;
     }
 
     public class Behaviour : Component
@@ -265,14 +257,12 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutine(this, routine);
         public void StopAllCoroutines() => Engine.StopAllCoroutines(this);
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-        public void CancelInvoke() => StopAllCoroutines();
 
         private IEnumerator InvokeLater(string methodName, float time)
         {
@@ -280,7 +270,6 @@ namespace UnityEngine
             Engine.SendMessage(this, methodName);
         }
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public enum Space { World, Self }
@@ -310,13 +299,11 @@ namespace UnityEngine
             parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t.parentTransform) if (t == p) return true; return false; }
 
         public Quaternion rotation { get => localRotation; set => localRotation = value; }
         public Vector3 localEulerAngles { get; set; }
-        public Vector3 eulerAngles { get => localEulerAngles; set => localEulerAngles = value; }
+        public void Rotate(float x, float y, float z) => localEulerAngles += new Vector3(x, y, z);
 
         public Vector3 lossyScale
         {
@@ -378,8 +365,6 @@ namespace UnityEngine
             return current;
         }
 
-        public void Translate(Vector3 delta) => position += delta;
-        public void Rotate(float x, float y, float z) => localEulerAngles += new Vector3(x, y, z);
 
         public new T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -424,13 +409,6 @@ namespace UnityEngine
         public Vector2 sizeDelta = new Vector2(100f, 100f);
 
         public enum Axis { Horizontal, Vertical }
-        public enum Edge { Left, Right, Top, Bottom }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchoredPosition.x, anchoredPosition.y, base.localPosition.z);
-            set => anchoredPosition = value;
-        }
 
         private Vector2 ParentSize()
         {
@@ -506,19 +484,6 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            anchorMin = axis == 0 ? new Vector2(anchor, anchorMin.y) : new Vector2(anchorMin.x, anchor);
-            anchorMax = axis == 0 ? new Vector2(anchor, anchorMax.y) : new Vector2(anchorMax.x, anchor);
-            Vector2 sd = sizeDelta; sd[axis] = size; sizeDelta = sd;
-            Vector2 ap = anchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - pivot[axis]) : inset + size * pivot[axis];
-            anchoredPosition = ap;
-        }
-
         public void GetWorldCorners(Vector3[] corners)
         {
             Rect r = rect;
@@ -528,15 +493,5 @@ namespace UnityEngine
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
 
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

@@ -540,8 +540,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float realtimeSinceStartup => unscaledTime;
-        public static int frameCount => Engine.Frame;
 
         internal static void Reset()
         {

@@ -38,7 +38,6 @@ namespace UnityEngine.Events
             return copy;
         }
 
-        public int GetPersistentEventCount() => persistent.Count;
     }
 
     public class UnityEvent : UnityEventBase
@@ -46,7 +45,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -60,7 +58,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke(T0 arg0)
         {
@@ -84,25 +81,17 @@ namespace UnityEngine.EventSystems
 
     public class BaseEventData
     {
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
         public Vector2 position;
         public Vector2 pressPosition;
         public Vector2 delta;
-        public int pointerId;
-        public int clickCount = 1;
-        public InputButton button;
         public bool dragging;
         public GameObject pointerPress;
         public GameObject pointerDrag;
-        public GameObject pointerEnter;
         public Camera pressEventCamera => null;
-        public Camera enterEventCamera => null;
         public PointerEventData(EventSystem eventSystem) { }
     }
 
@@ -114,8 +103,6 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current => Object.FindFirstObjectByType<EventSystem>();
-        public GameObject currentSelectedGameObject { get; private set; }
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
     }
 
     public class BaseInputModule : UIBehaviour { }

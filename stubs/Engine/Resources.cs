@@ -58,7 +58,6 @@ namespace UnityEngine
                 .ToArray();
         }
 
-        public static void UnloadUnusedAssets() { }
 
         private static IEnumerable<string> Candidates(string path)
         {
@@ -386,8 +385,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public bool isLoaded => !string.IsNullOrEmpty(name);
-        public int buildIndex => name == "MainScene" ? 0 : 1;
-        public bool IsValid() => isLoaded;
     }
 
     public static class SceneManager

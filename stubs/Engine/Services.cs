@@ -12,8 +12,6 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public enum RuntimePlatform { WindowsEditor, OSXPlayer, WindowsPlayer, IPhonePlayer, Android, LinuxPlayer }
-    public enum SystemLanguage { English, Spanish, Portuguese, German, French, Italian, Chinese, Unknown }
 
     public static class Application
     {
@@ -30,15 +28,9 @@ namespace UnityEngine
         }
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string version => "1.0.0";
-        public static string productName => "Game";
-        public static SystemLanguage systemLanguage => SystemLanguage.English;
-        public static int targetFrameRate { get; set; } = 60;
 
         public static void OpenURL(string url) => Debug.Print("[open] " + url);
-        public static void Quit() => Debug.Print("[quit]");
     }
 
     public static class Debug
@@ -59,7 +51,6 @@ namespace UnityEngine
         public static void LogError(object message) => Print("[error] " + message);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Print("[exception] " + e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 
     public static class PlayerPrefs
@@ -94,13 +85,9 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => Set(key, value);
         public static void SetFloat(string key, float value) => Set(key, value);
-        public static void SetString(string key, string value) => Set(key, value);
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out JToken v) && v.Type == JTokenType.Integer ? (int)v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Values.TryGetValue(key, out JToken v) && (v.Type == JTokenType.Float || v.Type == JTokenType.Integer) ? (float)v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out JToken v) && v.Type == JTokenType.String ? (string)v : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) { Values.Remove(key); Save(); }
-        public static void DeleteAll() { Values.Clear(); Save(); }
 
         public static void Save()
         {
@@ -205,11 +192,8 @@ namespace UnityEngine
 
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKey(KeyCode key) => down.Contains(key);
-        public static bool GetMouseButtonDown(int button) => touches > 0;
         public static bool anyKeyDown => down.Count > 0;
         public static int touchCount => touches > 0 ? 1 : 0;
-        public static Vector3 mousePosition { get; set; }
     }
 
     public static class Screen
@@ -218,8 +202,6 @@ namespace UnityEngine
         internal static Vector2 Size => new Vector2(Width, Height);
         public static int width => (int)Width;
         public static int height => (int)Height;
-        public static float dpi => 326f;
-        public static Rect safeArea => new Rect(0f, 0f, Width, Height);
     }
 
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -265,7 +247,6 @@ namespace UnityEngine
     {
         /// <summary>The renderer keeps no shader code, so any name gives a shader.</summary>
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -295,10 +276,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => properties[property] = value;
         public float GetFloat(string property) => properties.TryGetValue(property, out object v) && v is float f ? f : 0f;
         public void SetColor(string property, Color value) => properties[property] = value;
-        public Color GetColor(string property) => properties.TryGetValue(property, out object v) && v is Color c ? c : Color.clear;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public void EnableKeyword(string keyword) { }
-        public void DisableKeyword(string keyword) { }
     }
 
     public class ScriptableObject : Object
@@ -325,12 +302,6 @@ namespace UnityEngine
             Array.Copy(values, 0, data, offsetSamples, Math.Min(values.Length, data.Length - offsetSamples));
             return true;
         }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples, values, 0, Math.Min(values.Length, data.Length - offsetSamples));
-            return true;
-        }
     }
 
     /// <summary>Plays nothing: Play, Stop and PlayOneShot are recorded, and each sound is printed as it starts.</summary>
@@ -343,8 +314,6 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public float spatialBlend;
-        public bool mute;
-        public bool ignoreListenerPause;
         [NonSerialized] private bool playing;
 
         public bool isPlaying => playing;
@@ -370,7 +339,6 @@ namespace UnityEngine
         }
 
         public void Pause() => playing = false;
-        public void UnPause() => playing = true;
         public void PlayOneShot(AudioClip sound) => PlayOneShot(sound, 1f);
         public void PlayOneShot(AudioClip sound, float volumeScale) => Record("play", sound, volume * volumeScale);
     }

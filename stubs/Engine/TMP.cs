@@ -13,7 +13,6 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, Justified }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -66,13 +65,8 @@ namespace TMPro
         public float fontSizeMax = 72f;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode;
-        public FontStyles fontStyle;
         public bool richText = true;
         public bool enableWordWrapping = true;
-        public float characterSpacing;
-        public float lineSpacing;
-        public int maxVisibleCharacters = 99999;
-        public Vector4 margin;
         public TMP_FontAsset font;
         [NonSerialized] private TMP_TextInfo info = new TMP_TextInfo();
         [NonSerialized] private readonly List<Vector3> shownVertices = new List<Vector3>();
@@ -182,7 +176,6 @@ namespace TMPro
             shownVertices.AddRange(mesh.vertices);
         }
 
-        public void UpdateVertexData() { }
 
         public override void Rebuild()
         {
@@ -195,7 +188,6 @@ namespace TMPro
 
     public class TMP_InputField : Selectable
     {
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
 
@@ -203,10 +195,8 @@ namespace TMPro
         public TMP_Text textComponent;
         public Graphic placeholder;
         public int characterLimit;
-        public ContentType contentType;
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public SubmitEvent onEndEdit = new SubmitEvent();
-        public SubmitEvent onSubmit = new SubmitEvent();
         public bool isFocused => false;
 
         public string text
@@ -237,7 +227,5 @@ namespace TMPro
             onEndEdit.Invoke(m_Text);
         }
 
-        public void ActivateInputField() { }
-        public void DeactivateInputField() { }
     }
 }

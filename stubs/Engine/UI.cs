@@ -18,11 +18,7 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode;
-        public int sortingOrder;
-        public bool overrideSorting;
-        public float scaleFactor = 1f;
         public AdditionalCanvasShaderChannels additionalShaderChannels;
-        public Camera worldCamera;
 
         public static void ForceUpdateCanvases() => UI.LayoutRebuilder.RebuildAll();
     }
@@ -37,10 +33,6 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        private float alpha = 1f;
-        public void SetAlpha(float value) => alpha = value;
-        public float GetAlpha() => alpha;
-        public bool cull;
     }
 
     public class RectOffset
@@ -59,7 +51,6 @@ namespace UnityEngine
         public Vector4 tangent;
         public Color32 color;
         public Vector4 uv0, uv1, uv2, uv3;
-        public static UIVertex simpleVert => new UIVertex { color = Color.white, normal = new Vector3(0f, 0f, -1f) };
     }
 
     public sealed class Mesh : Object
@@ -123,14 +114,11 @@ namespace UnityEngine.UI
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount => verts.Count;
-        public int currentIndexCount => indices.Count;
 
         public void Clear() { verts.Clear(); indices.Clear(); }
         public void AddVert(UIVertex v) => verts.Add(v);
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => verts.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
         public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
-        public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = verts[i];
-        public void SetUIVertex(UIVertex vertex, int i) => verts[i] = vertex;
 
         public void GetUIVertexStream(List<UIVertex> stream)
         {
@@ -164,20 +152,13 @@ namespace UnityEngine.UI
         [NonSerialized] private List<UIVertex> lastMesh = new List<UIVertex>();
 
         public virtual Material material { get => m_Material; set { m_Material = value; SetVerticesDirty(); } }
-        public Material materialForRendering => material;
         public RectTransform rectTransform => transform as RectTransform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
         public Canvas canvas => GetComponentInParent<Canvas>();
 
         /// <summary>The triangle stream last built for this graphic, after its mesh effects.</summary>
         public IReadOnlyList<UIVertex> MeshStream => lastMesh;
 
         public void SetVerticesDirty() => dirty.Add(this);
-        public void SetAllDirty() => dirty.Add(this);
-        public void SetMaterialDirty() => dirty.Add(this);
-        public void SetLayoutDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
-        public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) { }
 
         protected virtual void OnEnable() => SetVerticesDirty();
         protected virtual void OnDisable() { }
@@ -218,14 +199,11 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
 
         [SerializeField] private Sprite m_Sprite;
         [NonSerialized] private Sprite m_OverrideSprite;
@@ -233,10 +211,6 @@ namespace UnityEngine.UI
         public bool preserveAspect;
         public bool useSpriteMesh;
         public float fillAmount = 1f;
-        public FillMethod fillMethod = FillMethod.Radial360;
-        public int fillOrigin;
-        public bool fillClockwise = true;
-        public float pixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get => m_Sprite; set { m_Sprite = value; SetVerticesDirty(); } }
         public Sprite overrideSprite { get => m_OverrideSprite ?? m_Sprite; set { m_OverrideSprite = value; SetVerticesDirty(); } }
@@ -292,7 +266,6 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public virtual void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
         public virtual void OnPointerDown(PointerEventData eventData) { }
         public virtual void OnPointerUp(PointerEventData eventData) { }
         public virtual void OnPointerEnter(PointerEventData eventData) { }
@@ -313,35 +286,8 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        [SerializeField] private bool m_IsOn = true;
-        public Graphic graphic;
-        public ToggleEvent onValueChanged = new ToggleEvent();
-
-        public bool isOn
-        {
-            get => m_IsOn;
-            set
-            {
-                if (m_IsOn == value) return;
-                m_IsOn = value;
-                onValueChanged.Invoke(value);
-            }
-        }
-
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
-
-        public void OnPointerClick(PointerEventData eventData)
-        {
-            if (IsActive() && IsInteractable()) isOn = !isOn;
-        }
-    }
-
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic = true;
     }
 
     public class RectMask2D : UIBehaviour
@@ -352,10 +298,8 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode;
         public float matchWidthOrHeight;
     }
 
@@ -384,16 +328,12 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
         public RectTransform content;
         public RectTransform viewport;
         public bool horizontal = true;
         public bool vertical = true;
         public MovementType movementType = MovementType.Elastic;
-        public bool inertia = true;
         public float scrollSensitivity = 1f;
-        public float elasticity = 0.1f;
-        public float decelerationRate = 0.135f;
         public Vector2 velocity;
         public UnityEvent<Vector2> onValueChanged = new UnityEvent<Vector2>();
 
@@ -430,7 +370,6 @@ namespace UnityEngine.UI
         public float minWidth = -1f, minHeight = -1f;
         public float preferredWidth = -1f, preferredHeight = -1f;
         public float flexibleWidth = -1f, flexibleHeight = -1f;
-        public int layoutPriority = 1;
         public bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
     }
 
@@ -457,9 +396,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight = true;
         public bool childControlWidth = true;
         public bool childControlHeight = true;
-        public bool childScaleWidth;
-        public bool childScaleHeight;
-        public bool reverseArrangement;
 
         protected abstract int MainAxis { get; }
 
@@ -473,7 +409,6 @@ namespace UnityEngine.UI
                 if (le != null && le.enabled && le.ignoreLayout) continue;
                 list.Add(rt);
             }
-            if (reverseArrangement) list.Reverse();
             return list;
         }
 
