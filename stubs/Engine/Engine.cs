@@ -16,6 +16,9 @@ namespace UnityEngine
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         internal static string pendingScene;
+
+        /// <summary>True when the last frame ended by loading a scene.</summary>
+        public static bool SceneJustLoaded { get; private set; }
         public static int Frame { get; private set; }
         public const float FrameStep = 1f / 60f;
 
@@ -462,6 +465,7 @@ namespace UnityEngine
 
         internal static void EndOfFrame()
         {
+            SceneJustLoaded = false;
             while (pendingDestroy.Count > 0)
             {
                 List<Object> batch = pendingDestroy.ToList();
@@ -473,6 +477,7 @@ namespace UnityEngine
                 string scene = pendingScene;
                 pendingScene = null;
                 SceneManagement.SceneManager.LoadNow(scene);
+                SceneJustLoaded = true;
             }
         }
     }

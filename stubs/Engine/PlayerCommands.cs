@@ -17,7 +17,14 @@ namespace UnityEngine
         public static void Start(string firstScene = "MainScene")
         {
             EngineStart.Start(firstScene);
+            Step();
+        }
+
+        /// <summary>One frame; after a scene load, also the new scene's first frame, the one that shows it.</summary>
+        private static void Step()
+        {
             Engine.RunFrame();
+            if (Engine.SceneJustLoaded) Engine.RunFrame();
         }
 
         /// <summary>Runs one command line; false on quit.</summary>
@@ -94,7 +101,7 @@ namespace UnityEngine
             List<string> lines = new List<string>();
             foreach (GameObject root in Engine.Roots) ShowNode(root.transform, lines);
             foreach (string line in lines) Debug.Print(line);
-            Engine.RunFrame();
+            Step();
             return lines;
         }
 
@@ -143,7 +150,7 @@ namespace UnityEngine
                 ExecuteEvents.Execute<IPointerUpHandler>(go, h => h.OnPointerUp(data));
                 ExecuteEvents.Execute<IPointerClickHandler>(go, h => h.OnPointerClick(data));
             }
-            Engine.RunFrame();
+            Step();
             return !ReferenceEquals(go, null);
         }
 
@@ -170,7 +177,7 @@ namespace UnityEngine
                 data.dragging = false;
                 ExecuteEvents.Execute<IPointerUpHandler>(source, h => h.OnPointerUp(data));
             }
-            Engine.RunFrame();
+            Step();
             return source != null && target != null;
         }
 
@@ -181,27 +188,27 @@ namespace UnityEngine
             TMP_InputField field = go != null ? go.GetComponent<TMP_InputField>() ?? go.GetComponentInParent<TMP_InputField>() : null;
             if (go != null && field == null) Debug.Print("no input field: " + path);
             field?.Type(text);
-            Engine.RunFrame();
+            Step();
             return field != null;
         }
 
         public static void Key(string name)
         {
             Input.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), name, true));
-            Engine.RunFrame();
+            Step();
         }
 
         public static void Wait(float seconds)
         {
             int frames = Math.Max(1, (int)Math.Round(seconds / Engine.FrameStep));
-            for (int i = 0; i < frames; i++) Engine.RunFrame();
+            for (int i = 0; i < frames; i++) Step();
         }
 
         /// <summary>The parent app opens its platform page.</summary>
         public static void Platform()
         {
             AppRuntimes.Core.AppRuntimesEvents.RaisePlatformOpen();
-            Engine.RunFrame();
+            Step();
         }
     }
 }
