@@ -66,36 +66,40 @@ public class GameSceneTests : GameTest
         Tap(to);
     }
 
-    /// <summary>Serves one set from the open shelves: the shelf holding most of a fruit gets the rest, by moves or swaps.</summary>
+    /// <summary>Every move on fronts F: fruit P of shelf A to slot Q of shelf B (Q past the end appends).</summary>
+    private static IEnumerable<(int a, int p, int b, int q)> Options(Dictionary<int, List<int>> f) =>
+        from a in f.Keys from p in Enumerable.Range(0, f[a].Count) from b in f.Keys where a != b
+        from q in Enumerable.Range(0, Mathf.Min(3, f[b].Count + 1)) where q == f[b].Count || f[a][p] != f[b][q] select (a, p, b, q);
+
+    /// <summary>The fronts after move M (nothing served yet) and the sets it serves.</summary>
+    private static (Dictionary<int, List<int>> board, int served) After(Dictionary<int, List<int>> f, (int a, int p, int b, int q) m)
+    {
+        Dictionary<int, List<int>> g = f.ToDictionary(e => e.Key, e => e.Value.ToList());
+        if (m.q < g[m.b].Count) (g[m.a][m.p], g[m.b][m.q]) = (g[m.b][m.q], g[m.a][m.p]);
+        else (g[m.a], g[m.b]) = (g[m.a].Where((_, i) => i != m.p).ToList(), g[m.b].Append(g[m.a][m.p]).ToList());
+        return (g, g.Values.Count(v => v.Count == 3 && v.Distinct().Count() == 1));
+    }
+
+    /// <summary>Serves exactly one set from the open shelves: a move serving one, else one serving none that leaves one.</summary>
     private void Serve(bool drag = false)
     {
         int left = Left();
         for (int step = 0; step < 3 && Left() == left; step++)
         {
             Dictionary<int, List<int>> f = Board();
-            (int s, int x) = (from t in f.Keys
-                              from k in f.Values.SelectMany(v => v).Distinct()
-                              where f.Values.Sum(v => v.Count(y => y == k)) >= 3
-                              orderby f[t].Count(y => y == k) descending, f[t].Count
-                              select (t, k)).First();
-            int from = f.Keys.First(k => k != s && f[k].Contains(x));
-            string fruit = Item(from, f[from].IndexOf(x));
-            if (f[s].Count < 3) Move(fruit, drag ? Item(s, f[s].Count) : ShelfAt(s), drag);
-            else Move(Item(s, f[s].FindIndex(y => y != x)), fruit, drag);
+            (int a, int p, int b, int q) = Options(f).Where(m => After(f, m).served == 1).Concat(from m in Options(f) let g = After(f, m)
+                where g.served == 0 && Options(g.board).Any(n => After(g.board, n).served == 1) select m).First();
+            Move(Item(a, p), drag || q < f[b].Count ? Item(b, q) : ShelfAt(b), drag);
         }
-        Assert.True(Left() <= left - 3, "no set served");
+        Assert.Equal(left - 3, Left());
     }
 
-    /// <summary>Spends N moves swapping the first fruits of two full shelves back and forth (no set forms).</summary>
+    /// <summary>Spends N moves swapping two fruits back and forth (no set forms).</summary>
     private void Spend(int n)
     {
         Dictionary<int, List<int>> f = Board();
-        (int a, int b) = (from i in f.Keys
-                          from j in f.Keys
-                          where i < j && f[i].Count == 3 && f[j].Count == 3 && f[i][0] != f[j][0]
-                          where !(f[j][0] == f[i][1] && f[i][1] == f[i][2]) && !(f[i][0] == f[j][1] && f[j][1] == f[j][2])
-                          select (i, j)).First();
-        for (int i = 0; i < n; i++) Move(Item(a, 0), Item(b, 0), false);
+        (int a, int p, int b, int q) = Options(f).First(m => m.q < f[m.b].Count && After(f, m).served == 0);
+        for (int i = 0; i < n; i++) Move(Item(a, p), Item(b, q), false);
     }
 
     // Job 13
@@ -125,8 +129,7 @@ public class GameSceneTests : GameTest
     {
         Play("\"cleared\":{\"classic\":1}");
         Dictionary<int, List<int>> f = Board();
-        (int a, int b) = (from i in f.Keys from j in f.Keys where i != j && f[i].Count == 3 && f[j].Count == 3 && f[i][1] != f[j][0]
-                          && !(f[i][0] == f[j][0] && f[i][2] == f[j][0]) && !(f[i][1] == f[j][1] && f[j][1] == f[j][2]) select (i, j)).First();
+        (int a, _, int b, _) = Options(f).First(m => m.p == 1 && m.q == 0 && After(f, m).served == 0);
         Tap(Item(a, 0));
         Tap(Item(a, 0));
         Assert.Equal(17, Moves());
@@ -149,9 +152,10 @@ public class GameSceneTests : GameTest
         }
         Assert.Equal(behind, Board()[shelf]);
 
+        int printed = Printed.Count;
         Serve();
-        Assert.Matches("^(NICE|SERVED|SWEET|CLEAN|\\d SETS)!$", Banner());
-        Assert.Contains("[sound] play SFX_Clear_0", Printed);
+        Assert.Matches("^(NICE|SERVED|SWEET|CLEAN)!$", Banner());
+        Assert.Contains("[sound] play SFX_Clear_0", Printed.Skip(printed));
         Assert.Equal(200f * (27 - Left()) / 27, ((RectTransform)PlayerCommands.Find("IMG_LevelProgressFill").transform).sizeDelta.x, 2);
     }
 
@@ -161,8 +165,7 @@ public class GameSceneTests : GameTest
     {
         Play();
         Dictionary<int, List<int>> f = Board();
-        int room = f.Keys.First(k => f[k].Count < 3);
-        int from = f.Keys.First(k => k != room && f[k].Count == 3 && !(f[room].Count == 2 && f[room].All(x => x == f[k][0])));
+        (int from, _, int room, _) = Options(f).First(m => m.p == 0 && f[m.a].Count == 3 && m.q == f[m.b].Count && After(f, m).served == 0);
         Drag(Item(from, 0), "BTN_Pause");
         Drag(Item(from, 0), Item(from, 2));
         Assert.Equal(15, Moves());
@@ -172,16 +175,13 @@ public class GameSceneTests : GameTest
         Assert.Equal(f[room].Concat(new[] { f[from][0] }), g[room]);
         Assert.Equal(f[from].Skip(1), g[from]);
 
-        (int a, int b) = (from i in g.Keys from j in g.Keys where i != j && g[i].Count == 3 && g[j].Count == 3 && g[i][0] != g[j][1]
-                          && !(g[j][1] == g[i][1] && g[i][1] == g[i][2]) && !(g[i][0] == g[j][0] && g[j][0] == g[j][2]) select (i, j)).First();
+        (int a, _, int b, _) = Options(g).First(m => m.p == 0 && m.q == 1 && g[m.b].Count == 3 && After(g, m).served == 0);
         Drag(Item(a, 0), ShelfAt(b));
         Assert.Equal(13, Moves());
         Dictionary<int, List<int>> h = Board();
         Assert.Equal(g[b][1], h[a][0]);
         Assert.Equal(g[a][0], h[b][1]);
-        int left = Left();
         Serve(true);
-        Assert.True(Left() <= left - 3);
     }
 
     // Job 16
