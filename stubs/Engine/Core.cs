@@ -160,7 +160,7 @@ namespace UnityEngine
             else
             {
                 bool wasActive = activeInHierarchy;
-                if (wasActive) Engine.Deactivate(this);
+                if (wasActive) Engine.DeactivateTree(this);
                 selfActive = false;
             }
         }

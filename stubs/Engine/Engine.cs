@@ -160,8 +160,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Deactivate(GameObject go) => DeactivateTree(go);
-
         internal static void DeactivateTree(GameObject go)
         {
             foreach (Transform t in Walk(go.transform))
@@ -229,7 +227,7 @@ namespace UnityEngine
             if (original is GameObject go) return CloneTree(go, parent);
             if (original is Component comp)
             {
-                GameObject copy = CloneTree(comp.gameObject, parent, out Dictionary<Object, Object> map);
+                CloneTree(comp.gameObject, parent, out Dictionary<Object, Object> map);
                 return map[comp];
             }
             if (original is Material mat) return new Material(mat);

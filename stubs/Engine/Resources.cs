@@ -336,7 +336,7 @@ namespace UnityEngine
                 {
                     AssemblyName name = AssemblyName.GetAssemblyName(dll);
                     if (AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == name.Name)) continue;
-                    Assembly loaded = Assembly.Load(name);
+                    Assembly.Load(name);
                 }
                 catch (Exception)
                 {
