@@ -167,7 +167,8 @@ public class TMPArcBend : MonoBehaviour
                     0f
                 );
 
-                Quaternion rot = Quaternion.Euler(0f, 0f, -angle * Mathf.Rad2Deg);
+                // The curve's slope at this angle is dir * angle, so each glyph turns along it.
+                Quaternion rot = Quaternion.Euler(0f, 0f, dir * angle * Mathf.Rad2Deg);
 
                 // 移动字符到弧线上，并应用旋转
                 for (int v = 0; v < 4; v++)

@@ -39,6 +39,10 @@ public class OutsideCallsTests : GameTest
         ToLobby();
         TMP_Text label = PlayerCommands.Find(Label).GetComponent<TMP_Text>();
         Assert.True(Bent(label));
+        // Bent up, the ends rise, so the end glyphs lean outwards along the curve: the outer
+        // bottom corner of each is the higher one.
+        IReadOnlyList<Vector3> quads = label.ShownVertices;
+        Assert.True(quads[0].y > quads[3].y && quads[quads.Count - 1].y > quads[quads.Count - 4].y);
         Tap("BTN_Settings");
         Tap("IMG_SwitchLanuage/Button");
         Tap("GRP_ES");
