@@ -10,6 +10,7 @@ public static class SaveService
     private const string FileName = "crazy_fruit_master_save.json";
     private static GameSaveData data;
     private static bool loaded;
+    private static bool readFailed;
 
     public static event Action Changed;
 
@@ -36,6 +37,7 @@ public static class SaveService
     {
         data = null;
         loaded = false;
+        readFailed = false;
         SaveAvailable = true;
         Changed = null;
     }
@@ -76,8 +78,10 @@ public static class SaveService
         catch (Exception exception)
         {
             Debug.LogWarning("[SaveService] Could not read save file: " + exception.Message);
-            // The unreadable file is left on disk here. The next SaveNow replaces it with the
-            // defaults.
+            // The unreadable file is left on disk here. The next SaveNow replaces invalid contents
+            // with the defaults, but a file that could not be read at all (locked, no access) may
+            // still hold the player's progress, so it is not overwritten in this session.
+            readFailed = exception is IOException || exception is UnauthorizedAccessException;
             SaveAvailable = false;
             return CreateDefault();
         }
@@ -210,6 +214,7 @@ public static class SaveService
     {
         try
         {
+            if (readFailed) throw new IOException("The save file could not be read, so it is kept as it is.");
             string folder = Path.GetDirectoryName(SavePath);
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
 
@@ -337,7 +342,8 @@ public static class SaveService
     public static bool CanAdReviveToday()
     {
         EnsureLoaded();
-        return Data.ads.reviveCount < 5;
+        // A count stored on an earlier day no longer applies, even before the next save resets it.
+        return Data.ads.reviveDate != TodayKey() || Data.ads.reviveCount < 5;
     }
 
     public static void RecordAdRevive()
@@ -465,6 +471,8 @@ public static class SaveService
         data = CreateDefault();
         data.settings.localeId = locale;
         loaded = true;
+        // A reset asked for by the player replaces even a file that could not be read.
+        readFailed = false;
         SaveNow();
         LocaleService.SyncFromSave(locale, true);
     }

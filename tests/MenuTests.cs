@@ -416,6 +416,20 @@ public class MenuTests : GameTest
     }
 
     [Fact]
+    public void ASaveFileThatCannotBeReadIsNotOverwritten()
+    {
+        File.WriteAllText(SaveFile, "{\"story\":1,\"coins\":4321}");
+        using (new FileStream(SaveFile, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            LaunchToStart();
+        }
+        Tap("BTN_GameStart");
+        FinishStory();
+        Assert.Contains(Printed, l => l.StartsWith("[warning] [SaveService] Could not read save file", StringComparison.Ordinal));
+        Assert.Equal(4321, Save().coins);
+    }
+
+    [Fact]
     public void SettingsSayTheSaveIsUnavailableWhenItCannotBeWritten()
     {
         Directory.CreateDirectory(SaveFile);
