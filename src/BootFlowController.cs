@@ -92,11 +92,9 @@ public class BootFlowController : MonoBehaviour
 
     private async void Start()
     {
-        // 平台页面打开时立即停止 BGM。
-        AppRuntimesEvents.OnPlatformOpen += () =>
-        {
-            GameAudio.StopBgmImmediate();
-        };
+        // 平台页面打开时立即停止 BGM。Removing first keeps one handler however often the scene starts.
+        AppRuntimesEvents.OnPlatformOpen -= GameAudio.StopBgmImmediate;
+        AppRuntimesEvents.OnPlatformOpen += GameAudio.StopBgmImmediate;
 
         // Returning players go straight to the lobby with the bottom banner, as FinishStartFlow
         // does.

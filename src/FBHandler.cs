@@ -175,9 +175,18 @@ public class FBHandler
 
     static void OnLogEvent(string eventName, string data)
     {
-        // data must be JSON text. A root that is not an object, such as an array, is dropped
-        // without logging.
-        if (JToken.Parse(data) is not JObject json)
+        // data must be JSON text. Null or malformed text, and a root that is not an object, such as
+        // an array, are dropped without logging, so a replay goes on to the next queued event.
+        JToken parsed;
+        try
+        {
+            parsed = JToken.Parse(data);
+        }
+        catch (Exception)
+        {
+            return;
+        }
+        if (parsed is not JObject json)
         {
             return;
         }

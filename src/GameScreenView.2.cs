@@ -958,6 +958,7 @@ public class GameScreenView : MonoBehaviour
     private int dragHoverShelf = -1;
     private int dragHoverSlot = -1;
     private readonly List<GameObject> confetti = new List<GameObject>();
+    private readonly HashSet<RectTransform> shakingShelves = new HashSet<RectTransform>();
 
     public void SetSelectedGlowMaterial(Material material)
     {
@@ -2362,7 +2363,9 @@ public class GameScreenView : MonoBehaviour
 
     private IEnumerator ShakeRoutine(RectTransform target)
     {
-        if (target == null)
+        // A shelf that is already shaking finishes that shake alone, so no second shake takes its
+        // displaced position as the origin.
+        if (target == null || !shakingShelves.Add(target))
         {
             yield break;
         }
@@ -2378,5 +2381,6 @@ public class GameScreenView : MonoBehaviour
             yield return null;
         }
         target.anchoredPosition = origin;
+        shakingShelves.Remove(target);
     }
 }

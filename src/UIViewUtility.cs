@@ -56,7 +56,7 @@ public static class UIViewUtility
     {
         Transform target = Find(root, path);
         if (target == null) return null;
-        return EnsureButton(target);
+        return ensure ? EnsureButton(target) : target.GetComponent<Button>();
     }
 
     public static Button EnsureButton(Transform target)
