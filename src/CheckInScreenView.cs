@@ -19,7 +19,7 @@ public class CheckInScreenView : MonoBehaviour
     /// Fixed at seven cells. Index i is day i+1 and uses the same index in
     /// GameDefinitions.CheckInRewards.
     /// </summary>
-    private readonly DayCell[] cells = new DayCell[7];
+    private readonly DayCell[] cells = new DayCell[GameDefinitions.MaxCheckInDay];
     private TMP_Text subtitle;
     private Button claimButton;
     private TMP_Text claimLabel;
@@ -189,7 +189,7 @@ public class CheckInScreenView : MonoBehaviour
 
         if (subtitle != null)
         {
-            subtitle.text = L.F("checkin.subtitle", day, 7);
+            subtitle.text = L.F("checkin.subtitle", day, GameDefinitions.MaxCheckInDay);
         }
         if (claimLabel != null)
         {

@@ -26,7 +26,7 @@ public class SaveModeClears
     }
     public void Set(string modeKey, int value)
     {
-        value = System.Math.Max(0, System.Math.Min(20, value));
+        value = System.Math.Max(0, System.Math.Min(GameDefinitions.MaxLevel, value));
         switch (modeKey)
         {
             case "classic": classic = value; break;
@@ -113,7 +113,7 @@ public class GameSaveData
     /// name unread. Initializers are the values of a new save.
     /// </summary>
     public int version = 1;
-    public int coins = 1500;
+    public int coins = GameDefinitions.DefaultCoins;
     public SaveItemCounts items = new SaveItemCounts();
     public SaveModeClears cleared = new SaveModeClears();
     public SaveCheckInState checkin = new SaveCheckInState();

@@ -38,7 +38,7 @@ public class GameSceneController : MonoBehaviour
         // gives 1, and cleared 20 gives 20.
         levelNumber = GameFlowState.Level > 0
             ? GameFlowState.Level
-            : Mathf.Clamp(SaveService.Data.cleared.Get(modeKey) + 1, 1, 20);
+            : Mathf.Clamp(SaveService.Data.cleared.Get(modeKey) + 1, 1, GameDefinitions.MaxLevel);
         CreateScreen();
         screen.Initialize(modeKey, levelNumber);
     }
@@ -152,7 +152,7 @@ public class GameSceneController : MonoBehaviour
     private void HandleNextLevelRequested(int nextLevel)
     {
         // Advances in place: the same screen is reinitialized without reloading the scene.
-        levelNumber = Mathf.Clamp(nextLevel, 1, 20);
+        levelNumber = Mathf.Clamp(nextLevel, 1, GameDefinitions.MaxLevel);
         GameFlowState.PrepareLaunch(modeKey, levelNumber);
         screen.Initialize(modeKey, levelNumber);
     }

@@ -19,7 +19,7 @@ public class GameScreenView : MonoBehaviour
 
     private const string FailReasonTimeUp = "time_up";
     private const string FailReasonNoMoves = "no_moves";
-    private const int ReviveMoves = 5;
+    private const int ReviveMoves = GameDefinitions.AdReviveMoveBonus;
     private const int MovesPowerUpMoves = 5;
 
     private TMP_Text pauseModeInfo;
@@ -371,7 +371,7 @@ public class GameScreenView : MonoBehaviour
     {
         // A win moves on to the next level, capped at 20, so winning level 20 replays level 20. A
         // loss retries the same level.
-        int next = resultIsWin ? (levelNumber >= 20 ? 20 : levelNumber + 1) : levelNumber;
+        int next = resultIsWin ? (levelNumber >= GameDefinitions.MaxLevel ? GameDefinitions.MaxLevel : levelNumber + 1) : levelNumber;
         HidePanels();
         if (NextLevelRequested != null)
         {
@@ -721,7 +721,7 @@ public class GameScreenView : MonoBehaviour
         {
             // On level 20, the next button is labelled as a replay, since there is no higher
             // level.
-            winNextLabel.text = levelNumber >= 20 ? L.F("result.replay_max", 20) : L.Get("result.next_level");
+            winNextLabel.text = levelNumber >= GameDefinitions.MaxLevel ? L.F("result.replay_max", GameDefinitions.MaxLevel) : L.Get("result.next_level");
         }
     }
 
@@ -1074,7 +1074,7 @@ public class GameScreenView : MonoBehaviour
     {
         modeKey = string.IsNullOrEmpty(mode) ? "classic" : mode;
         // Levels are clamped to the range 1 to 20, and an empty mode falls back to "classic".
-        levelNumber = Mathf.Clamp(level, 1, 20);
+        levelNumber = Mathf.Clamp(level, 1, GameDefinitions.MaxLevel);
 
         SaveService.EnsureLoaded();
         initialized = true;

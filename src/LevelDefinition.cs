@@ -53,7 +53,7 @@ public class LevelDefinition
     public static LevelDefinition Create(string modeKey, int levelNumber)
     {
         // Level numbers outside 1–20 use the nearest row.
-        var index = UnityEngine.Mathf.Clamp(levelNumber, 1, 20) - 1;
+        var index = UnityEngine.Mathf.Clamp(levelNumber, 1, GameDefinitions.MaxLevel) - 1;
         // Every mode except sealed, rush included, uses the classic tables. Fruit types are 4 on
         // levels 1–4, rising by one every four levels and capped at 7 from level 13. From level
         // 14, sealed puts 3 chains on 4 shelves.

@@ -229,13 +229,13 @@ public class LobbyScreenView : MonoBehaviour
             int cleared = data.cleared.Get(card.definition.key);
             // cleared 0 shows level 1, 19 shows 20, and 20 or more still shows 20. The float
             // division makes 5 cleared give 0.25 rather than 0.
-            int nextLevel = Mathf.Clamp(cleared + 1, 1, 20);
-            float progress = cleared / 20f;
+            int nextLevel = Mathf.Clamp(cleared + 1, 1, GameDefinitions.MaxLevel);
+            float progress = cleared / (float)GameDefinitions.MaxLevel;
 
-            if (card.level != null) card.level.text = L.F("lobby.lv_progress", nextLevel, 20);
-            if (card.levelsTag != null) card.levelsTag.text = L.F("lobby.levels_count", 20);
+            if (card.level != null) card.level.text = L.F("lobby.lv_progress", nextLevel, GameDefinitions.MaxLevel);
+            if (card.levelsTag != null) card.levelsTag.text = L.F("lobby.levels_count", GameDefinitions.MaxLevel);
             if (card.description != null) card.description.text = GameLocale.ModeDescription(card.definition.key);
-            if (card.progress != null) card.progress.text = cleared + "/" + 20;
+            if (card.progress != null) card.progress.text = cleared + "/" + GameDefinitions.MaxLevel;
             UIViewUtility.SetProgress(card.progressFill, progress);
 
             // Cards are matched by key; the selected one is scaled by selectedCardScale and drawn
@@ -249,7 +249,7 @@ public class LobbyScreenView : MonoBehaviour
         }
 
         ModeDefinition mode = GameDefinitions.GetMode(selected);
-        int currentLevel = Mathf.Clamp(data.cleared.Get(mode.key) + 1, 1, 20);
+        int currentLevel = Mathf.Clamp(data.cleared.Get(mode.key) + 1, 1, GameDefinitions.MaxLevel);
         if (selectedModeInfo != null) selectedModeInfo.text = L.F("lobby.mode_level_selected", GameLocale.ModeName(mode.key), currentLevel);
         if (movesLabel != null) movesLabel.text = ParsePreviewMoves(mode.previewMoves);
         if (fruitsLabel != null) fruitsLabel.text = ParsePreviewFruits(mode.previewFruits);

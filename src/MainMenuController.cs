@@ -468,7 +468,7 @@ public class MainMenuController : MonoBehaviour
         string mode = SaveService.Data.selectedMode;
         // Next level is cleared + 1, kept within 1 to 20. For example, 0 cleared gives level 1, 7
         // gives 8, and 20 or more gives 20.
-        int level = Mathf.Clamp(SaveService.Data.cleared.Get(mode) + 1, 1, 20);
+        int level = Mathf.Clamp(SaveService.Data.cleared.Get(mode) + 1, 1, GameDefinitions.MaxLevel);
 
         GameFlowState.PrepareLaunch(mode, level);
         // Hides the banner before leaving the menu scene.

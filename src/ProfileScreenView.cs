@@ -187,8 +187,8 @@ public class ProfileScreenView : MonoBehaviour
             int modeCleared = data.cleared.Get(mode.key);
             // Each mode counts out of 20. For example, 5 cleared shows "5/20" and a fill of 5 /
             // 20f = 0.25. The float divisor avoids integer division to 0.
-            if (modeValues[i] != null) modeValues[i].text = modeCleared + "/" + 20;
-            UIViewUtility.SetProgress(modeFills[i], modeCleared / 20f);
+            if (modeValues[i] != null) modeValues[i].text = modeCleared + "/" + GameDefinitions.MaxLevel;
+            UIViewUtility.SetProgress(modeFills[i], modeCleared / (float)GameDefinitions.MaxLevel);
         }
         for (int i = 0; i < avatarCells.Length; i++)
         {

@@ -128,11 +128,11 @@ public static class SaveService
         value.items.key = Mathf.Max(0, value.items.key);
 
         // Clears per mode stay within 0..20.
-        value.cleared.classic = Mathf.Clamp(value.cleared.classic, 0, 20);
-        value.cleared.rush = Mathf.Clamp(value.cleared.rush, 0, 20);
-        value.cleared.sealedLevels = Mathf.Clamp(value.cleared.sealedLevels, 0, 20);
+        value.cleared.classic = Mathf.Clamp(value.cleared.classic, 0, GameDefinitions.MaxLevel);
+        value.cleared.rush = Mathf.Clamp(value.cleared.rush, 0, GameDefinitions.MaxLevel);
+        value.cleared.sealedLevels = Mathf.Clamp(value.cleared.sealedLevels, 0, GameDefinitions.MaxLevel);
 
-        value.checkin.day = Mathf.Clamp(value.checkin.day, 1, 7);
+        value.checkin.day = Mathf.Clamp(value.checkin.day, 1, GameDefinitions.MaxCheckInDay);
         value.checkin.last = value.checkin.last ?? "";
 
         value.lottery.last = value.lottery.last ?? "";
@@ -164,9 +164,9 @@ public static class SaveService
         if (!modeFound) value.selectedMode = "classic";
 
         // Entries are inserted at index 0, so cutting from 200 onward keeps the newest 200.
-        if (value.ledger.Count > 200)
+        if (value.ledger.Count > GameDefinitions.LedgerLimit)
         {
-            value.ledger.RemoveRange(200, value.ledger.Count - 200);
+            value.ledger.RemoveRange(GameDefinitions.LedgerLimit, value.ledger.Count - GameDefinitions.LedgerLimit);
         }
 
         if (string.IsNullOrEmpty(value.settings.localeId) || !LocaleService.IsSupported(value.settings.localeId)) value.settings.localeId = "en";
@@ -262,7 +262,7 @@ public static class SaveService
     public static int CheckInDay()
     {
         GameSaveData value = Data;
-        int stored = Mathf.Clamp(value.checkin.day, 1, 7);
+        int stored = Mathf.Clamp(value.checkin.day, 1, GameDefinitions.MaxCheckInDay);
         if (string.IsNullOrEmpty(value.checkin.last)) return stored;
 
         DateTime last;
@@ -277,7 +277,7 @@ public static class SaveService
         if (dayDistance <= 1) return stored;
         // Each missed day moves one step further, wrapping after 7. Stored 3 with the last claim 3
         // days ago gives (3 + 3 - 2) % 7 + 1 = 5. Stored 7 with 2 days gives 1.
-        return (stored + dayDistance - 1 - 1) % 7 + 1;
+        return (stored + dayDistance - 1 - 1) % GameDefinitions.MaxCheckInDay + 1;
     }
 
     public static bool FreeDrawAvailable()
@@ -343,7 +343,7 @@ public static class SaveService
     {
         EnsureLoaded();
         // A count stored on an earlier day no longer applies, even before the next save resets it.
-        return Data.ads.reviveDate != TodayKey() || Data.ads.reviveCount < 5;
+        return Data.ads.reviveDate != TodayKey() || Data.ads.reviveCount < GameDefinitions.MaxAdRevivesPerDay;
     }
 
     public static void RecordAdRevive()
@@ -358,17 +358,17 @@ public static class SaveService
         value.ads.reviveCount++;
         if (value.ledger == null) value.ledger = new System.Collections.Generic.List<LedgerEntry>();
         // Built here rather than through AddLedger because AddLedger skips zero amounts. The note
-        // carries the daily cap of 5.
+        // carries the moves the revive grants.
         value.ledger.Insert(0, new LedgerEntry
         {
             type = "in",
-            note = "ledger.ad_revive|" + 5,
+            note = "ledger.ad_revive|" + GameDefinitions.AdReviveMoveBonus,
             amount = 0,
             time = DateTime.Now.ToString("MMM d, hh:mm tt", CultureInfo.InvariantCulture)
         });
-        if (value.ledger.Count > 200)
+        if (value.ledger.Count > GameDefinitions.LedgerLimit)
         {
-            value.ledger.RemoveRange(200, value.ledger.Count - 200);
+            value.ledger.RemoveRange(GameDefinitions.LedgerLimit, value.ledger.Count - GameDefinitions.LedgerLimit);
         }
         SaveNow();
     }
@@ -397,7 +397,7 @@ public static class SaveService
 
         value.checkin.last = TodayKey();
         // The day after 7 wraps back to 1.
-        value.checkin.day = claimedDay >= 7 ? 1 : claimedDay + 1;
+        value.checkin.day = claimedDay >= GameDefinitions.MaxCheckInDay ? 1 : claimedDay + 1;
         SaveNow();
         return true;
     }
@@ -491,9 +491,9 @@ public static class SaveService
             });
         }
         // The trim keeps the ledger at 200 entries, which is the same bound Normalize enforces.
-        if (trim && save.ledger.Count > 200)
+        if (trim && save.ledger.Count > GameDefinitions.LedgerLimit)
         {
-            save.ledger.RemoveRange(200, save.ledger.Count - 200);
+            save.ledger.RemoveRange(GameDefinitions.LedgerLimit, save.ledger.Count - GameDefinitions.LedgerLimit);
         }
     }
 }
