@@ -70,7 +70,7 @@ public class CheckInScreenView : MonoBehaviour
 
     private void CacheReferences()
     {
-        const string g = "IMG_BG/GRP_CheckInItems";
+        const string itemsPath = "IMG_BG/GRP_CheckInItems";
         subtitle = UIViewUtility.Text(transform, "IMG_BG/IMG_PauseModeBadge/TMP_PauseModeInfo");
         claimButton = UIViewUtility.Button(transform, "IMG_BG/BTN_Claim");
         claimLabel = UIViewUtility.Text(transform, "IMG_BG/BTN_Claim/TMP_ClaimLabel");
@@ -78,13 +78,13 @@ public class CheckInScreenView : MonoBehaviour
         // Paths must stay in day order. A missing path leaves its cell null, and Refresh skips it.
         string[] paths =
         {
-            g + "/GameObject/GRP_Item_1",
-            g + "/GameObject/GRP_Item_2",
-            g + "/GameObject/GRP_Item_3",
-            g + "/GameObject/GRP_Item_4",
-            g + "/GameObject (1)/GRP_Item_5",
-            g + "/GameObject (1)/GRP_Item_6",
-            g + "/GameObject (1)/GRP_Item_7",
+            itemsPath + "/GameObject/GRP_Item_1",
+            itemsPath + "/GameObject/GRP_Item_2",
+            itemsPath + "/GameObject/GRP_Item_3",
+            itemsPath + "/GameObject/GRP_Item_4",
+            itemsPath + "/GameObject (1)/GRP_Item_5",
+            itemsPath + "/GameObject (1)/GRP_Item_6",
+            itemsPath + "/GameObject (1)/GRP_Item_7",
         };
         for (int i = 0; i < paths.Length; i++)
         {

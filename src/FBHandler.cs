@@ -55,10 +55,10 @@ public class FBHandler
         }
         try
         {
-            int iSAuthorized = PlayerPrefs.GetInt(LOCAL_ATT_STATUS, 0);// 上次缓存的 att 权限状态
+            int attStatus = PlayerPrefs.GetInt(LOCAL_ATT_STATUS, 0);// 上次缓存的 att 权限状态
             // Only a cached value of exactly 3 enables advertiser tracking. The default 0 and
             // every other status leave it off.
-            bool authorized = iSAuthorized == 3;
+            bool authorized = attStatus == 3;
             OnInit(appID, token, () =>
             {
                 // 在 FB SDK 初始化后，跟随设备层授权状态同步 SDK 层的 IDFA 收集开关
@@ -208,10 +208,10 @@ public class FBHandler
             { "fb_currency", currency } 
         };
 
-        var wrappedName = eventName.Trim();
+        var trimmedName = eventName.Trim();
         // Matching is exact and case-sensitive after trimming, so " purchased " matches but
         // "Purchased" falls through to the custom-event branch.
-        switch (wrappedName)
+        switch (trimmedName)
         {
             case EVENT_REGISTER:
                 // 标准事件：注册成功
@@ -238,7 +238,7 @@ public class FBHandler
             default:
                 // Unknown names are sent unchanged, apart from trimming, as custom event names.
                 Facebook.Unity.FB.LogAppEvent(
-                wrappedName,
+                trimmedName,
                     valueToSum: value,
                     parameters: parameters);
                 break;

@@ -14,7 +14,7 @@ public class GameScreenView : MonoBehaviour
     private PopViewScreenView popView;
     private bool adPlaying;
     private bool revivedThisLevel;
-    private string pendingFailTitle;
+    private string pendingFailReason;
     private string pendingFailSubtitle;
 
     private const string FailReasonTimeUp = "time_up";
@@ -137,18 +137,18 @@ public class GameScreenView : MonoBehaviour
     }
 
     /// <summary>Shows the "Watch an ad for 5 moves?" prompt instead of the lose panel.</summary>
-    private void OfferAdRevive(string title, string subtitle)
+    private void OfferAdRevive(string reason, string subtitle)
     {
         // If the popup prefab failed to load, there is nothing to prompt with, so the run ends on
         // the lose panel.
         if (popView == null)
         {
-            ShowResult(false, title, subtitle);
+            ShowResult(false, reason, subtitle);
             return;
         }
-        // The fail title and subtitle are kept so a declined or retried offer can still build the
+        // The fail reason and subtitle are kept so a declined or retried offer can still build the
         // lose panel.
-        pendingFailTitle = title;
+        pendingFailReason = reason;
         pendingFailSubtitle = subtitle;
         PopViewContent content = new PopViewContent
         {
@@ -163,7 +163,7 @@ public class GameScreenView : MonoBehaviour
 
     private void OnAdReviveDeclined()
     {
-        ShowResult(false, pendingFailTitle, pendingFailSubtitle);
+        ShowResult(false, pendingFailReason, pendingFailSubtitle);
     }
 
     private void OnAdReviveConfirmed()
@@ -183,7 +183,7 @@ public class GameScreenView : MonoBehaviour
         adPlaying = false;
         Debug.LogWarning("[GameScreen] Ad revive failed: " + reason);
         ShowBanner(L.Get("pop.ad_not_ready"), 1.2f, 22f);
-        OfferAdRevive(pendingFailTitle, pendingFailSubtitle);
+        OfferAdRevive(pendingFailReason, pendingFailSubtitle);
     }
 
     /// <summary>
@@ -582,7 +582,7 @@ public class GameScreenView : MonoBehaviour
         ShowResult(true, "", "");
     }
 
-    private void FailLevel(string title, string subtitle)
+    private void FailLevel(string reason, string subtitle)
     {
         if (ended)
         {
@@ -596,12 +596,12 @@ public class GameScreenView : MonoBehaviour
 
         // Re-checked at fire time so the once-per-level / daily caps hold
         // even if the gate state changed since this run started.
-        if (title == FailReasonNoMoves && CanOfferAdRevive())
+        if (reason == FailReasonNoMoves && CanOfferAdRevive())
         {
-            OfferAdRevive(title, subtitle);
+            OfferAdRevive(reason, subtitle);
             return;
         }
-        ShowResult(false, title, subtitle);
+        ShowResult(false, reason, subtitle);
     }
 
     private void ApplyWinRewards()
@@ -641,7 +641,7 @@ public class GameScreenView : MonoBehaviour
         SaveService.SaveNow();
     }
 
-    private void ShowResult(bool win, string title, string subtitle)
+    private void ShowResult(bool win, string reason, string subtitle)
     {
         // Engagement counter: round finished (W/L).
         if (AdMobEngagement.RecordRoundCompleted())
@@ -650,8 +650,8 @@ public class GameScreenView : MonoBehaviour
         }
 
         resultIsWin = win;
-        // The fail title is stored so a locale change can rebuild the lose panel.
-        resultFailTitle = title;
+        // The fail reason is stored so a locale change can rebuild the lose panel.
+        resultFailReason = reason;
         if (pausePanel != null)
         {
             pausePanel.SetActive(false);
@@ -673,7 +673,7 @@ public class GameScreenView : MonoBehaviour
         }
         else
         {
-            UpdateLosePanel(title, subtitle);
+            UpdateLosePanel(reason, subtitle);
             ShowOverlay(losePanel);
             if (winPanel != null)
             {
@@ -725,11 +725,11 @@ public class GameScreenView : MonoBehaviour
         }
     }
 
-    private void UpdateLosePanel(string title, string subtitle)
+    private void UpdateLosePanel(string reason, string subtitle)
     {
         UILocaleScreens.ApplyLosePanel(losePanel != null ? losePanel.transform : null);
         // Any reason other than time_up, including no_moves, shows the no-moves group.
-        bool timeUp = title == FailReasonTimeUp;
+        bool timeUp = reason == FailReasonTimeUp;
         string modeLevel = GameLocale.ModeLevelLine(modeKey, levelNumber);
         if (loseTimeUpModeInfo != null)
         {
@@ -941,7 +941,7 @@ public class GameScreenView : MonoBehaviour
         public Transform line;
     }
 
-    private string resultFailTitle = "";
+    private string resultFailReason = "";
     private string modeKey = "classic";
     private int levelNumber = 1;
 
@@ -999,7 +999,7 @@ public class GameScreenView : MonoBehaviour
 
     /// <summary>
     /// Only one overlay is re-localised, in the order pause, then win, then lose. UpdateLosePanel
-    /// needs only the stored fail title.
+    /// needs only the stored fail reason.
     /// </summary>
     private void HandleLocaleChanged()
     {
@@ -1022,7 +1022,7 @@ public class GameScreenView : MonoBehaviour
         }
         if (!resultIsWin && losePanel != null && losePanel.activeSelf)
         {
-            UpdateLosePanel(resultFailTitle, "");
+            UpdateLosePanel(resultFailReason, "");
         }
     }
 
@@ -1530,7 +1530,7 @@ public class GameScreenView : MonoBehaviour
         }
 
         ShelfState shelfState = state.Shelves[shelf.index];
-        bool sealed_ = shelfState.IsSealed;
+        bool isSealed = shelfState.IsSealed;
         List<int> front = shelfState.Front;
 
         for (int slot = 0; slot < shelf.frontSlots.Length; slot++)
@@ -1543,15 +1543,15 @@ public class GameScreenView : MonoBehaviour
             // Front fruit fill slots from index 0, so slots from front.Count onward are drawn
             // empty.
             bool filled = slot < front.Count;
-            bool picked = !sealed_ && selectedShelf == shelf.index && selectedSlot == slot && filled;
+            bool picked = !isSealed && selectedShelf == shelf.index && selectedSlot == slot && filled;
 
             if (filled)
             {
                 slotView.image.sprite = LoadFruitSprite(front[slot]);
                 // A sealed shelf's fruit are greyed and cannot be tapped.
-                slotView.image.color = sealed_ ? new Color(0.55f, 0.53f, 0.58f) : Color.white;
-                slotView.image.raycastTarget = !sealed_;
-                slotView.SetAvailable(!sealed_);
+                slotView.image.color = isSealed ? new Color(0.55f, 0.53f, 0.58f) : Color.white;
+                slotView.image.raycastTarget = !isSealed;
+                slotView.SetAvailable(!isSealed);
             }
             else
             {
@@ -1598,12 +1598,12 @@ public class GameScreenView : MonoBehaviour
 
         if (shelf.sealRoot != null)
         {
-            shelf.sealRoot.SetActive(sealed_);
-            if (sealed_ && shelf.sealImage != null)
+            shelf.sealRoot.SetActive(isSealed);
+            if (isSealed && shelf.sealImage != null)
             {
                 shelf.sealImage.SetActive(true);
             }
-            if (sealed_ && shelf.sealText != null)
+            if (isSealed && shelf.sealText != null)
             {
                 shelf.sealText.gameObject.SetActive(true);
             }

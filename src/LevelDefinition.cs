@@ -57,11 +57,11 @@ public class LevelDefinition
         // Every mode except sealed, rush included, uses the classic tables. Fruit types are 4 on
         // levels 1–4, rising by one every four levels and capped at 7 from level 13. From level
         // 14, sealed puts 3 chains on 4 shelves.
-        var sealed_ = modeKey == "sealed";
-        var doubles = sealed_ ? SealedDoubles[index] : ClassicDoubles[index];
-        var triples = sealed_ ? SealedTriples[index] : ClassicTriples[index];
-        var sets = sealed_ ? SealedSets[index] : ClassicSets[index];
-        var moves = sealed_ ? SealedMoves[index] : ClassicMoves[index];
+        var isSealed = modeKey == "sealed";
+        var doubles = isSealed ? SealedDoubles[index] : ClassicDoubles[index];
+        var triples = isSealed ? SealedTriples[index] : ClassicTriples[index];
+        var sets = isSealed ? SealedSets[index] : ClassicSets[index];
+        var moves = isSealed ? SealedMoves[index] : ClassicMoves[index];
         var total = index < 3 ? 9 : 10;
         return new LevelDefinition
         {
@@ -75,9 +75,9 @@ public class LevelDefinition
             sets = sets,
             fruitTypes = UnityEngine.Mathf.Min(7, 4 + index / 4),
             moves = moves,
-            seals = sealed_ ? (index >= 13 ? 4 : 3) : 0,
-            sealChains = sealed_ ? (index >= 13 ? 3 : 2) : 0,
-            emptySlots = sealed_ ? 6 : 3,
+            seals = isSealed ? (index >= 13 ? 4 : 3) : 0,
+            sealChains = isSealed ? (index >= 13 ? 3 : 2) : 0,
+            emptySlots = isSealed ? 6 : 3,
         };
     }
 }

@@ -141,17 +141,17 @@ public class ProfileScreenView : MonoBehaviour
 
     private void SaveName()
     {
-        string error;
+        string sanitized;
         // A null input field submits an empty string. On failure the toast always uses the
         // short-name text, whatever the out value holds.
-        if (!SaveService.SetPlayerName(nameInput != null ? nameInput.text : "", out error))
+        if (!SaveService.SetPlayerName(nameInput != null ? nameInput.text : "", out sanitized))
         {
             GameAudio.PlaySfx(GameSfx.Error, 0);
             MessageRequested?.Invoke(L.Get("toast.name_short"));
             return;
         }
         // On success the out value replaces the field text.
-        if (nameInput != null) nameInput.text = error;
+        if (nameInput != null) nameInput.text = sanitized;
         GameAudio.PlaySfx(GameSfx.Buy, 0);
         Refresh();
         MessageRequested?.Invoke(L.Get("toast.name_updated"));

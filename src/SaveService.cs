@@ -68,12 +68,12 @@ public static class SaveService
         try
         {
             string json = File.ReadAllText(SavePath, Encoding.UTF8);
-            GameSaveData loaded = JsonUtility.FromJson<GameSaveData>(json);
+            GameSaveData stored = JsonUtility.FromJson<GameSaveData>(json);
             // FromJson yields null for input with no object, so this turns that into an exception
             // and the catch below falls back to defaults.
-            if (loaded == null) throw new InvalidDataException("Save file did not contain a valid object.");
+            if (stored == null) throw new InvalidDataException("Save file did not contain a valid object.");
             SaveAvailable = true;
-            return loaded;
+            return stored;
         }
         catch (Exception exception)
         {

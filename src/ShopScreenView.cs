@@ -304,12 +304,12 @@ public class ShopScreenView : MonoBehaviour
             && int.TryParse(note.Substring(checkinPrefix.Length), out int oldDay))
             return L.F("ledger.checkin", oldDay);
 
-        const string reviveMiddle = " MOVES";
+        const string reviveEnd = " MOVES";
         // "AD REVIVE +5 MOVES" yields the text between the prefix and the suffix, here "5".
         const string reviveStart = "AD REVIVE +";
         if (note.StartsWith(reviveStart, System.StringComparison.Ordinal)
-            && note.EndsWith(reviveMiddle, System.StringComparison.Ordinal)
-            && int.TryParse(note.Substring(reviveStart.Length, note.Length - reviveStart.Length - reviveMiddle.Length), out int oldMoves))
+            && note.EndsWith(reviveEnd, System.StringComparison.Ordinal)
+            && int.TryParse(note.Substring(reviveStart.Length, note.Length - reviveStart.Length - reviveEnd.Length), out int oldMoves))
             return L.F("ledger.ad_revive", oldMoves);
 
         if (note.StartsWith("SHOP - ", System.StringComparison.Ordinal))

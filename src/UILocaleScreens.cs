@@ -79,14 +79,14 @@ public static class UILocaleScreens
     /// </summary>
     private static void ApplySettingsDuplicateDataSection(Transform root)
     {
-        const string g = "GRP_Data";
-        LocaleUI.SetText(root, $"{g}/Image/TMP_SectionTitle", "settings.section.data");
-        LocaleUI.SetText(root, $"{g}/IMG_MusicRow/TMP_RowTitle", "settings.coin_ledger");
-        LocaleUI.SetText(root, $"{g}/IMG_MusicRow/TMP_RowDescription", "settings.ledger_desc");
-        LocaleUI.SetText(root, $"{g}/IMG_MusicRow/Button/TMP_ButtonLabel", "common.open");
-        LocaleUI.SetText(root, $"{g}/IMG_SoundFxRow/TMP_RowTitle", "settings.reset_save");
-        LocaleUI.SetText(root, $"{g}/IMG_SoundFxRow/TMP_RowDescription", "settings.reset_row_desc");
-        LocaleUI.SetText(root, $"{g}/IMG_SoundFxRow/Button/TMP_ButtonLabel", "common.reset");
+        const string dataGroup = "GRP_Data";
+        LocaleUI.SetText(root, $"{dataGroup}/Image/TMP_SectionTitle", "settings.section.data");
+        LocaleUI.SetText(root, $"{dataGroup}/IMG_MusicRow/TMP_RowTitle", "settings.coin_ledger");
+        LocaleUI.SetText(root, $"{dataGroup}/IMG_MusicRow/TMP_RowDescription", "settings.ledger_desc");
+        LocaleUI.SetText(root, $"{dataGroup}/IMG_MusicRow/Button/TMP_ButtonLabel", "common.open");
+        LocaleUI.SetText(root, $"{dataGroup}/IMG_SoundFxRow/TMP_RowTitle", "settings.reset_save");
+        LocaleUI.SetText(root, $"{dataGroup}/IMG_SoundFxRow/TMP_RowDescription", "settings.reset_row_desc");
+        LocaleUI.SetText(root, $"{dataGroup}/IMG_SoundFxRow/Button/TMP_ButtonLabel", "common.reset");
     }
 
     /// <summary>

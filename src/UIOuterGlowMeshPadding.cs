@@ -176,11 +176,11 @@ public sealed class UIOuterGlowMeshPadding : BaseMeshEffect
         Vector2 uvPerX = (uvRight - uvOrigin) / rectW;
         Vector2 uvPerY = (uvUp - uvOrigin) / rectH;
 
-        float always = GetRadius() + ExtraPaddingPixels;
+        float padding = GetRadius() + ExtraPaddingPixels;
         // Padding is in sprite pixels scaled to rect units: radius 8 + extra 4 = 12, rect 200
         // wide, sprite 100 wide, gives padU = 24.
-        float padU = always * rectW / spriteWidth;
-        float padV = always * rectH / spriteHeight;
+        float padU = padding * rectW / spriteWidth;
+        float padV = padding * rectH / spriteHeight;
         float midX = (minX + maxX) * 0.5f;
         float midY = (minY + maxY) * 0.5f;
         Vector4 bounds = new Vector4(minU, minV, maxU, maxV);
@@ -188,13 +188,12 @@ public sealed class UIOuterGlowMeshPadding : BaseMeshEffect
         for (int i = 0; i < verts.Count; i++)
         {
             UIVertex v = verts[i];
-            // Despite the name, this holds the offset itself: vertices left of centre move left by
-            // padU, the others right.
-            float signX = v.position.x < midX ? -padU : padU;
-            float signY = v.position.y < midY ? -padV : padV;
-            v.position += new Vector3(signX, signY, 0f);
+            // Vertices left of centre move left by padU, the others right.
+            float offsetX = v.position.x < midX ? -padU : padU;
+            float offsetY = v.position.y < midY ? -padV : padV;
+            v.position += new Vector3(offsetX, offsetY, 0f);
 
-            Vector2 deltaUv = uvPerX * signX + uvPerY * signY;
+            Vector2 deltaUv = uvPerX * offsetX + uvPerY * offsetY;
             v.uv0 += new Vector4(deltaUv.x, deltaUv.y, 0f, 0f);
             // uv1 carries the unpadded UV rect (minU, minV, maxU, maxV), so the shader can tell
             // sprite area from added padding.
