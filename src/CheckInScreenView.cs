@@ -145,7 +145,6 @@ public class CheckInScreenView : MonoBehaviour
             return;
         }
         UILocaleScreens.ApplyCheckIn(transform);
-        GameSaveData data = SaveService.Data;
         bool canClaim = SaveService.CanCheckInToday();
         int day = SaveService.CheckInDay();
         // When today's claim is unavailable and CheckInDay returns 1, every cell is fogged.

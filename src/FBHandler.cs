@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AppRuntimes.Core;
 using Cysharp.Threading.Tasks;
 using Exam.Assets.Scripts;
 using Facebook.Unity;
@@ -132,7 +131,7 @@ public class FBHandler
             }
         };
 
-        // 2. 根据是否有 Token 选择初始化方式
+        // 根据是否有 Token 选择初始化方式
         if (!string.IsNullOrEmpty(appID) && !string.IsNullOrEmpty(token))
         {
             // 只有在有自定义 Token 的情况下才调用您的动态凭证方法

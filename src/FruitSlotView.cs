@@ -1,9 +1,6 @@
-using System;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Random = UnityEngine.Random;
 
 /// <summary>
 /// One fruit slot on a shelf. It forwards clicks and drags to the screen and swaps to the glow

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 /// <summary>
 /// Sound effects the game can request, one value per effect.
 /// </summary>

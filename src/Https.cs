@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using AppRuntimes.Core;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine;

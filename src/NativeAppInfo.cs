@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using AppRuntimes.Bridge.iOS;
-using UnityEngine;
 
 public static class NativeAppInfo
 {

@@ -1,8 +1,3 @@
-using TMPro;
-using Unity.Advertisement.IosSupport;
-using UnityEngine;
-using UnityEngine.UI;
-
 /// <summary>
 /// Display strings for one popup: title, badge, body, two button labels.
 /// </summary>

@@ -148,27 +148,26 @@ public class SettingsScreenView : MonoBehaviour
     private void ResolveReferences()
     {
         if (musicToggle == null)
-            musicToggle = UIViewUtility.Image(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Audio/IMG_MusicRow/TGL_Img");
+            musicToggle = UIViewUtility.Image(transform, ContentPath + "/GRP_Audio/IMG_MusicRow/TGL_Img");
         if (sfxToggle == null)
-            sfxToggle = UIViewUtility.Image(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Audio/IMG_SoundFxRow/TGL_Img");
-        string displayToggleImagePath = "IMG_BG/Scroll View/Viewport/Content/GRP_Display/IMG_MusicRow/TGL_Img";
+            sfxToggle = UIViewUtility.Image(transform, ContentPath + "/GRP_Audio/IMG_SoundFxRow/TGL_Img");
         // The display group is accepted under either name.
         if (motionToggle == null)
-            motionToggle = UIViewUtility.Image(transform, displayToggleImagePath);
+            motionToggle = UIViewUtility.Image(transform, ContentPath + "/GRP_Display/IMG_MusicRow/TGL_Img");
         if (motionToggle == null)
-            motionToggle = UIViewUtility.Image(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Desplay/IMG_MusicRow/TGL_Img");
+            motionToggle = UIViewUtility.Image(transform, ContentPath + "/GRP_Desplay/IMG_MusicRow/TGL_Img");
 
-        Transform displayGroup = UIViewUtility.Find(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Display");
+        Transform displayGroup = UIViewUtility.Find(transform, ContentPath + "/GRP_Display");
         if (displayGroup == null)
-            displayGroup = UIViewUtility.Find(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Desplay");
+            displayGroup = UIViewUtility.Find(transform, ContentPath + "/GRP_Desplay");
         // Renaming to GRP_Display lets later lookups on the first path succeed.
         if (displayGroup != null)
             displayGroup.name = "GRP_Display";
 
         if (ledgerButton == null)
-            ledgerButton = UIViewUtility.Button(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Data/IMG_MusicRow/Button", false);
+            ledgerButton = UIViewUtility.Button(transform, ContentPath + "/GRP_Data/IMG_MusicRow/Button", false);
         if (resetButton == null)
-            resetButton = UIViewUtility.Button(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Data/IMG_SoundFxRow/Button", false);
+            resetButton = UIViewUtility.Button(transform, ContentPath + "/GRP_Data/IMG_SoundFxRow/Button", false);
         if (closeButton == null)
             closeButton = UIViewUtility.Button(transform, "IMG_BG/BTN_ClosePause", false);
         // These two overlays are direct children of this object, not under IMG_BG.
@@ -177,7 +176,7 @@ public class SettingsScreenView : MonoBehaviour
         if (languagePanel == null)
             languagePanel = transform.Find("GRP_SelectLanuage");
         if (languageOpenButton == null)
-            languageOpenButton = UIViewUtility.Button(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Data/IMG_SwitchLanuage/Button", false);
+            languageOpenButton = UIViewUtility.Button(transform, ContentPath + "/GRP_Data/IMG_SwitchLanuage/Button", false);
         // Buttons inside an overlay can only be resolved once that overlay has been found.
         if (languageConfirmButton == null && languagePanel != null)
             languageConfirmButton = UIViewUtility.Button(languagePanel, "IMG_BG/BTN_Confirm", false);
@@ -188,9 +187,9 @@ public class SettingsScreenView : MonoBehaviour
         if (resetConfirmButton == null && resetSaveGroup != null)
             resetConfirmButton = UIViewUtility.Button(resetSaveGroup, "IMG_BG/BTN_Confirm", false);
         if (currentLanguageValue == null)
-            currentLanguageValue = UIViewUtility.Text(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_Data/IMG_SwitchLanuage/TMP_RowDescription");
+            currentLanguageValue = UIViewUtility.Text(transform, ContentPath + "/GRP_Data/IMG_SwitchLanuage/TMP_RowDescription");
         if (localSaveValue == null)
-            localSaveValue = UIViewUtility.Text(transform, "IMG_BG/Scroll View/Viewport/Content/GRP_About/IMG_SoundFxRow/TMP_RowValue");
+            localSaveValue = UIViewUtility.Text(transform, ContentPath + "/GRP_About/IMG_SoundFxRow/TMP_RowValue");
         if (scrollRect == null)
             scrollRect = UIViewUtility.Get<ScrollRect>(transform, "IMG_BG/Scroll View");
     }

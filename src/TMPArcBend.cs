@@ -56,7 +56,7 @@ public class TMPArcBend : MonoBehaviour
     {
         // Ignores callbacks that arrive after the component is destroyed.
         if (!this || _text == null) return;
-        if (obj == (Object)_text)
+        if (obj == _text)
         {
             RequestBend();
         }

@@ -1,6 +1,4 @@
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 /// <summary>
 /// Static helpers that write translated text into TextMeshPro labels found by child paths under a
@@ -219,7 +217,7 @@ public static class UILocaleScreens
         LocaleUI.SetText(panel, "IMG_BG/TMP_ProgressWarning", "pause.hint");
         LocaleUI.SetText(panel, "IMG_BG/BTN_Resume/TMP_Label", "common.resume");
         LocaleUI.SetText(panel, "IMG_BG/BTN_Quit/TMP_Label", "common.quit");
-        LocaleUI.ApplyLocalizedTmp(panel.transform);
+        LocaleUI.ApplyLocalizedTmp(panel);
     }
 
     public static void ApplyWinPanel(Transform panel)
@@ -237,7 +235,7 @@ public static class UILocaleScreens
         LocaleUI.SetText(panel, "IMG_BG/IMG_ClearedScoreBG/GRP_MovesLeft/TMP_Label", "result.sets_served");
 
         LocaleUI.SetText(panel, "IMG_BG/BTN_Back/TMP_Label", "common.back");
-        LocaleUI.ApplyLocalizedTmp(panel.transform);
+        LocaleUI.ApplyLocalizedTmp(panel);
     }
 
     public static void ApplyLosePanel(Transform panel)
@@ -256,7 +254,7 @@ public static class UILocaleScreens
         LocaleUI.SetText(panel, "IMG_BG/IMG_ClearedScoreBG/GRP_MovesLeft/TMP_Label", "result.moves_left");
 
         LocaleUI.SetText(panel, "IMG_BG/BTN_Back/TMP_Label", "common.back");
-        LocaleUI.ApplyLocalizedTmp(panel.transform);
+        LocaleUI.ApplyLocalizedTmp(panel);
     }
 
     public static void ApplyGameHud(Transform root)

@@ -149,9 +149,8 @@ public sealed class UIOuterGlowMeshPadding : BaseMeshEffect
         float minV = float.PositiveInfinity;
         float maxU = float.NegativeInfinity;
         float maxV = float.NegativeInfinity;
-        foreach (UIVertex vertex in verts)
+        foreach (UIVertex v in verts)
         {
-            UIVertex v = vertex;
             minX = Mathf.Min(minX, v.position.x);
             maxX = Mathf.Max(maxX, v.position.x);
             minY = Mathf.Min(minY, v.position.y);
@@ -211,9 +210,8 @@ public sealed class UIOuterGlowMeshPadding : BaseMeshEffect
     {
         float best = float.PositiveInfinity;
         Vector2 uv = Vector2.zero;
-        foreach (UIVertex vertex in verts)
+        foreach (UIVertex v in verts)
         {
-            UIVertex v = vertex;
             float d = (v.position.x - x) * (v.position.x - x) + (v.position.y - y) * (v.position.y - y);
             if (d < best)
             {
